@@ -85,7 +85,7 @@ namespace AemCompanionCommon
 
         public static string EscapeArguments(params string[] args)
         {
-            log.DebugFormat("EscapeArguments: entering with args: {0}", args.Count());
+            log.DebugFormat("EscapeArguments: entering with args: {0}", args == null ? 0 : args.Count());
 
             /* See http://msdn.microsoft.com/en-us/library/17w5ykft(v=vs.85).aspx for a detailed description
              * of the algorithm for converting an array of arguments into a single string.  The bulk of this

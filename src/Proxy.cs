@@ -94,13 +94,12 @@ namespace AemCompanionCommon
                 mBackend.OnGetFolder += new NodeBackend.ProxyEventArgs(backend_OnGetFolder);
                 mBackend.OnToggleDialog += new NodeBackend.ProxyEventArgs(backend_OnToggleDialog);
                 mBackend.OnReady += new EventHandler(backend_OnReady);
+                mBackend.OnLogLevelChange += new NodeBackend.ProxyEventArgs(backend_OnLogLevelChange);
+                mBackend.OnEvent += new NodeBackend.BackendDelegate(backend_OnEvent);
 
                 // The OS and application version are passed to the backend along with the port and
                 // root.
                 mBackend.Initialize(port, proxyRoot, Environment.OSVersion.ToString(), mApplicationVersion);
-                // These two handlers are attached after Initialize has been called on the backend.
-                mBackend.OnLogLevelChange += new NodeBackend.ProxyEventArgs(backend_OnLogLevelChange);
-                mBackend.OnEvent += new NodeBackend.BackendDelegate(backend_OnEvent);
             }
         }
 

@@ -55,7 +55,8 @@ namespace AemCompanionCommon
 
       try
       {
-        Files = info.files;
+        // A JavaScript array arrives as object[], so each of its items is converted to a string.
+        Files = Array.ConvertAll((object[])info.files, file => file.ToString());
       }
       catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { }
     }
