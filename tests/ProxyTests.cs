@@ -31,7 +31,6 @@ namespace AemCompanionCommon.Tests
             mProxy.OnCacheSize += (s, e) => Record("cachesize", e);
             mProxy.OnSavePreferences += (s, e) => Record("savePreferences", e);
             mProxy.OnShowAssetStatus += (s, e) => Record("showassetstatus", e);
-            mProxy.OnShowMoreInfo += (s, e) => Record("showmoreinfo", e);
             mProxy.OnOpenAsset += (s, e) => Record("openassets", e);
             mProxy.OnProgress += (s, e) => Record("progress", e);
             mProxy.OnSync += (s, e) => Record("sync", e);
