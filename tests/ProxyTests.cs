@@ -91,7 +91,7 @@ namespace AemCompanionCommon.Tests
         {
             LoggingEvent init = Support.WaitForLog("[JS]: init {\"port\":" + mPort);
             Assert.Equal(Level.Info, init.Level);
-            Assert.Contains("\"root\":" + Newtonsoft.Json.JsonConvert.ToString(mRoot), init.RenderedMessage);
+            Assert.Contains("\"root\":" + Json(mRoot), init.RenderedMessage);
         }
 
         [Fact]
