@@ -13,15 +13,19 @@ namespace AemCompanionCommon
         private string mCreated;
         private string mRemoved;
 
+        private const string kCreatedText = "{0} was added by {1}";
+        private const string kRemovedText = "{0} was removed by {1}";
+
         public enum AemNotificationType { FolderCreated, FolderRemoved, AssetAdded, AssetRemoved, Unknown };
 
         /// <summary>
-        /// Both texts are format strings where {0} receives Path and {1} receives UserId.
+        /// Both texts are format strings where {0} receives Path and {1} receives UserId. A null
+        /// text, as JSON deserialization passes, gives a default one.
         /// </summary>
         public AemNotification(string createdText, string removedText)
         {
-            mCreated = createdText;
-            mRemoved = removedText;
+            mCreated = createdText ?? kCreatedText;
+            mRemoved = removedText ?? kRemovedText;
         }
 
         /// <summary>

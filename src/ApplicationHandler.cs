@@ -153,30 +153,32 @@ namespace AemCompanionCommon
                             // Cookies are reread on every request so a fresh browser login is
                             // picked up.
                             webRequest.CookieContainer = ApplicationHandler.GetUriCookieContainer(host);
-                            HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
-                            if (webResponse.StatusCode == HttpStatusCode.OK)
+                            using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
                             {
-                                string responseData = new StreamReader(webRequest.GetResponse().GetResponseStream()).ReadToEnd();
-                                log.Debug("Received valid response from AEM notification system");
-                                AemNotificationResponse result = JsonConvert.DeserializeObject<AemNotificationResponse>(responseData);
-                                if (result.Success)
+                                if (webResponse.StatusCode == HttpStatusCode.OK)
                                 {
-                                    notifications.Add(result);
-                                    mRequesting = true;
+                                    string responseData = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+                                    log.Debug("Received valid response from AEM notification system");
+                                    AemNotificationResponse result = JsonConvert.DeserializeObject<AemNotificationResponse>(responseData);
+                                    if (result.Success)
+                                    {
+                                        notifications.Add(result);
+                                        mRequesting = true;
+                                    }
+                                    else
+                                    {
+                                        // A timeout is the normal end of a long poll with nothing new,
+                                        // so it is not logged as a warning.
+                                        if(result.GetReason() != AemNotificationResponse.AemNotificationResponseReason.Timeout)
+                                        {
+                                            log.WarnFormat("Received unexpected failure response from AEM notification system: {0}", result.Reason);
+                                        }
+                                    }
                                 }
                                 else
                                 {
-                                    // A timeout is the normal end of a long poll with nothing new,
-                                    // so it is not logged as a warning.
-                                    if(result.GetReason() != AemNotificationResponse.AemNotificationResponseReason.Timeout)
-                                    {
-                                        log.WarnFormat("Received unexpected failure response from AEM notification system: {0}", result.Reason);
-                                    }
+                                    log.WarnFormat("Received unexpected response from AEM notification system: {0}, {1}", webResponse.StatusCode, webResponse.StatusDescription);
                                 }
-                            }
-                            else
-                            {
-                                log.WarnFormat("Received unexpected response from AEM notification system: {0}, {1}", webResponse.StatusCode, webResponse.StatusDescription);
                             }
                         }
                         catch (Exception e)

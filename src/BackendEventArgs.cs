@@ -83,6 +83,7 @@ namespace AemCompanionCommon
             catch (System.Exception e)
             {
                 log.Debug("Exception while attempting to retrieve string array value from backend args", e);
+                value = new string[0];
             }
             return value;
         }

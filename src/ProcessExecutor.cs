@@ -31,15 +31,15 @@ namespace AemCompanionCommon
         }
 
         public static void AwaitThenCall(Func<Task> func, Action toCall) {
-            // The async lambda runs on a pool thread; an exception rethrown here is not observed
-            // by the caller, and toCall is skipped.
+            // The async lambda runs on a pool thread, where a rethrown exception would end the
+            // process; a failure is logged instead, and toCall is skipped.
             ThreadPool.QueueUserWorkItem(async threadContext => {
                 try
                 {
                     await func();
                 } catch (Exception e) {
                     log.Error("Encountered unhandled thread exception", e);
-                    throw e;
+                    return;
                 }
                 if(toCall != null)
                     toCall();
@@ -150,7 +150,7 @@ namespace AemCompanionCommon
 
             // Arguments are escaped so the child process parses back exactly the strings passed
             // in.
-            Process.Start(executableName, EscapeArguments(arguments));
+            Process.Start(executableName, EscapeArguments(arguments))?.Dispose();
 
             log.Debug("Execute: exiting");
         }
@@ -194,6 +194,7 @@ namespace AemCompanionCommon
                 // Line breaks are flattened to spaces so the error text fits on one line.
                 standardError = standardError.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
             }
+            process.Dispose();
                 
 
             log.DebugFormat("ExecuteNoWindow: exiting with {0}", standardError);

@@ -295,12 +295,11 @@ namespace AemCompanionCommon
         public void ChangeCacheRoot(string newRoot)
         {
             log.Debug("ChangeCacheRoot: entering");
-            ProcessExecutor.FireAndForget(() =>
+            ProcessExecutor.AwaitThenCall(() =>
             {
-                // Only the cache root is changed. This delegate is synchronous, so the command is
-                // started here but not awaited.
-                mBackend.Execute("changeconfig", GetConfig(null, newRoot, null));
-            });
+                // Only the cache root is changed. The command is awaited, so a failure is logged.
+                return mBackend.Execute("changeconfig", GetConfig(null, newRoot, null));
+            }, null);
             log.Debug("ChangeCacheRoot: exiting");
         }
 

@@ -165,8 +165,8 @@ namespace AemCompanionCommon
     /// </summary>
     public static void DisableSync()
     {
-      // Both policy values must exist; RemoveRegistryValue throws if the policy key is missing,
-      // leaving cleared caches but values still set.
+      // The policy key must exist; RemoveRegistryValue throws if it is missing, leaving cleared
+      // caches.
       log.DebugFormat("DisableSync: entering");
 
       //trigger resetting sync status by removing the cloud folders
@@ -335,8 +335,8 @@ namespace AemCompanionCommon
         }
 
         log.InfoFormat("Deleted registry at path: {0}, key: {1}", path, key);
-        // DeleteValue throws if the value itself is absent, even though the key exists.
-        policy.DeleteValue(key);
+        // An absent value is no error, so disabling twice does not throw.
+        policy.DeleteValue(key, false);
       }
 
       log.Debug("RemoveRegistryValue: exiting");

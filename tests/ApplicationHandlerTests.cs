@@ -87,6 +87,7 @@ namespace AemCompanionCommon.Tests
             AemNotificationResponse[] responses = await handler.RequestChanges(null);
             Assert.Equal(new[] { "asset-added /a/b.jpg admin /a/b.jpg", "folder-removed /a/c admin /a" },
                 responses.Select(r => string.Join(" ", r.Notification.Type, r.Notification.Path, r.Notification.UserId, r.Notification.GetExplorePath())));
+            Assert.Equal("/a/c was removed by admin", responses[1].ToString());
             Assert.Empty(await handler.RequestChanges(null));
 
             Queue(id, "asset-added", "/content/dam/a/d.jpg");

@@ -120,6 +120,9 @@ namespace AemCompanionCommon.Tests
             called.Reset();
             ProcessExecutor.AwaitThenCall(() => Task.Delay(10), () => called.Set());
             Assert.True(called.Wait(5000));
+            called.Reset();
+            ProcessExecutor.AwaitThenCall(() => Task.FromException(new InvalidOperationException()), () => called.Set());
+            Assert.False(called.Wait(500));
         }
 
         [Fact]
