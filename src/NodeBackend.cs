@@ -203,7 +203,7 @@ namespace AemCompanionCommon
 
             mOnToggleDialog = async (object info) =>
             {
-                log.Debug("receieved get folder");
+                log.Debug("received toggle dialog");
                 if (OnToggleDialog != null)
                 {
                     OnToggleDialog(this, info);

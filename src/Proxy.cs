@@ -89,7 +89,7 @@ namespace AemCompanionCommon
 
             if (mBackend != null)
             {
-                mBackend.OnProgress += new NodeBackend.ProxyEventArgs(events_OnProgress);
+                mBackend.OnProgress += new NodeBackend.ProxyEventArgs(backend_OnProgress);
                 mBackend.OnSync += new NodeBackend.ProxyEventArgs(backend_OnSync);
                 mBackend.OnGetFolder += new NodeBackend.ProxyEventArgs(backend_OnGetFolder);
                 mBackend.OnToggleDialog += new NodeBackend.ProxyEventArgs(backend_OnToggleDialog);
@@ -249,9 +249,9 @@ namespace AemCompanionCommon
             });
         }
 
-        private void events_OnProgress(object sender, dynamic data)
+        private void backend_OnProgress(object sender, dynamic data)
         {
-            log.DebugFormat("events_OnProgress: entering with data={0}", data);
+            log.DebugFormat("backend_OnProgress: entering with data={0}", data);
             InvokeOnGuiThread(() =>
             {
                 if (OnProgress != null) OnProgress(this, new ProgressEventArgs(data));
@@ -375,14 +375,14 @@ namespace AemCompanionCommon
 
         public void ChangeProxyUrl(Uri proxyUrl)
         {
-            log.Debug("ChangeProxySettings: entering");
+            log.Debug("ChangeProxyUrl: entering");
             ProcessExecutor.FireAndForget(async () =>
             {
                 // Only the proxy is changed. A null Uri still sends the default { cacheRoot = null
                 // } object.
                 await mBackend.Execute("changeconfig", GetConfig(null, null, proxyUrl));
             });
-            log.Debug("ChangeProxySettings: exiting");
+            log.Debug("ChangeProxyUrl: exiting");
         }
 
         /// <summary>
