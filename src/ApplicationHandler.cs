@@ -228,7 +228,7 @@ namespace AemCompanionCommon
 
             Uri host = new Uri(aemHost);
 
-            Uri proxyHost = sWebProxy.GetProxy(new Uri(aemHost));
+            Uri proxyHost = sWebProxy.GetProxy(host);
             if (proxyHost != null && host != proxyHost)
             {
                 log.DebugFormat("Configured proxy: {0}", proxyHost.ToString());

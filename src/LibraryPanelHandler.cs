@@ -43,7 +43,7 @@ namespace AemCompanionCommon
                 string.Format("\"storageHost\":\"{0}:{1}\"", host.Host, host.Port),
                 "}" });
 
-            log.DebugFormat("EnableLibraryPanelSync: exiting", new object[0]);
+            log.Debug("EnableLibraryPanelSync: exiting");
         }
 
         public static void DisableLibraryPanelSync()

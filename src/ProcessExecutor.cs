@@ -238,7 +238,7 @@ namespace AemCompanionCommon
                     // A reply is read with a single call of at most 1024 bytes, so a longer reply
                     // is cut short.
                     byte[] pipeBuffer = new byte[1024];
-                    int bytesRead = pipeStream.Read(pipeBuffer, 0, 1024);
+                    int bytesRead = pipeStream.Read(pipeBuffer, 0, pipeBuffer.Length);
                     result = WebHandler.WebEncoding.GetString(pipeBuffer, 0, bytesRead);
                 }
             }

@@ -547,7 +547,7 @@ namespace AemCompanionCommon
                 obj.secure = cookie.Secure ? 1 : 0;
                 obj.httpOnly = cookie.HttpOnly ? 1 : 0;
 
-                cookies[i] = obj as ExpandoObject;
+                cookies[i] = obj;
             }
             return cookies;
         }
